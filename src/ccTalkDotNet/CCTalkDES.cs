@@ -153,7 +153,17 @@ namespace Bradatec.LibCCTalk.DES
         public static extern int DispenseHopperCoins(ref IntPtr bus, Word slave, byte number_of_coins, BYTE[] raw_sec_code, out byte event_counter, int encryption, DES_KEY key);
 
         [DllImport(LIB_NAME, EntryPoint = "cctalk_ReadEncryptedEvents", CharSet = CharSet.Ansi)]
-        public static extern int ReadEncryptedEvents(ref IntPtr bus, Word slave, out cctalk_events ccevent, int encryption, DES_KEY key);
+        private static extern int InternalReadEncryptedEvents(ref IntPtr bus, Word slave, ref native_cctalk_events ccevent, int encryption, DES_KEY key);
+
+        public static int ReadEncryptedEvents(ref IntPtr bus, Word slave, out cctalk_events ccevent, int encryption, DES_KEY key)
+        {
+            native_cctalk_events natEvts = new native_cctalk_events();
+            int rc = InternalReadEncryptedEvents(ref bus, slave, ref natEvts, encryption, key);
+            ccevent = new cctalk_events();
+            if (rc == 0)
+                ccevent.LoadNative(natEvts);
+            return rc;
+        }
 
         /// <summary>
         /// Requests the encryption capabilities of the device.
