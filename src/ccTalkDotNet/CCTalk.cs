@@ -144,7 +144,7 @@ namespace Bradatec.LibCCTalk
         public static extern int cctalk_Poll(ref IntPtr bus, Word slave, Word encryption);
 
         [DllImport(LIB_NAME, CharSet = CharSet.Ansi)]
-        public static extern int cctalk_AddressClash(ref IntPtr bus, Word slave, char[] slaves, uint slave_array_size, ref uint outSize);
+        public static extern int cctalk_AddressClash(ref IntPtr bus, Word slave, [In, Out]char[] slaves, uint slave_array_size, ref uint outSize);
 
         [DllImport(LIB_NAME, CharSet = CharSet.Ansi)]
         public static extern int cctalk_AddressChange(ref IntPtr bus, Word slave, Word address, Word encryption);
