@@ -373,12 +373,12 @@ namespace Bradatec.LibCCTalk
         private static extern int native_cctalk_RawSend(ref IntPtr bus, ref native_cctalk_Message send_data, ref native_cctalk_Message receive_data, int encryption);
         public static int cctalk_RawSend(ref IntPtr bus, cctalk_Message send_data, cctalk_Message receive_data, int encryption)
         {
-            native_cctalk_Message a = send_data.ToNative();
-            native_cctalk_Message b = receive_data.ToNative();
-            int i = native_cctalk_RawSend(ref bus, ref a, ref b, encryption);
-            send_data.LoadNative(a);
-            receive_data.LoadNative(b);
-            return i;
+            native_cctalk_Message natSend = send_data.ToNative();
+            native_cctalk_Message natReceive = receive_data.ToNative();
+            int rc = native_cctalk_RawSend(ref bus, ref natSend, ref natReceive, encryption);
+            send_data.LoadNative(natSend);
+            receive_data.LoadNative(natReceive);
+            return rc;
         }
     }
 }
