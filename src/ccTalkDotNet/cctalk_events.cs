@@ -7,15 +7,15 @@ namespace Bradatec.LibCCTalk
     public struct native_cctalk_events
     {
         public int eventcount;
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 5)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = cctalk_events.EVT_MAX_COUNT)]
         public byte[] resulttype;
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 5)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = cctalk_events.EVT_MAX_COUNT)]
         public byte[] result;
     }
 
     public class cctalk_events
     {
-        private const int EVT_MAX_COUNT = 5;
+        internal const int EVT_MAX_COUNT = 5;
 
         public int eventcount;
         public byte[] resulttype;
