@@ -193,7 +193,6 @@ namespace Bradatec.LibCCTalk.DES
         {
             int rc;
             native_cctalk_enc_monetary_id dat;
-            dat = new native_cctalk_enc_monetary_id();
             rc = InternalRequestEncryptedMonetaryId(ref bus, slave, position, out dat, encryption, key);
             if (null != identifier)
             {
